@@ -1,0 +1,22 @@
+using Android.Webkit;
+using Microsoft.Maui.Handlers;
+
+namespace BranoNex;
+
+/// <summary>
+/// Registers a WebView mapping that turns on geolocation and installs a chrome client for node map
+/// pages.
+/// </summary>
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp()
+    {
+        var app = MauiApp.CreateBuilder().UseMauiApp<App>();
+        WebViewHandler.Mapper.AppendToMapping("NodeMaps", (handler, view) =>
+        {
+            handler.PlatformView.Settings.SetGeolocationEnabled(true);
+            handler.PlatformView.SetWebChromeClient(new NodeMapChromeClient(handler));
+        });
+        return app.Build();
+    }
+}
