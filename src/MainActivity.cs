@@ -25,13 +25,13 @@ public sealed class NodeMapChromeClient : Microsoft.Maui.Platform.MauiWebChromeC
         {
             // The policy is checked again after the permission dialog, because the WebView may
             // have navigated while it was open.
-            if (NavigationPolicy.CanRequestLocation(origin, handler.PlatformView.Url))
+            if (NavigationPolicy.CanRequestLocation(origin, ((Android.Webkit.WebView)handler.PlatformView).Url))
             {
                 var permission = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
-                var coarse = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(handler.PlatformView.Context!, Android.Manifest.Permission.AccessCoarseLocation) == Android.Content.PM.Permission.Granted;
+                var coarse = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(((Android.Webkit.WebView)handler.PlatformView).Context!, Android.Manifest.Permission.AccessCoarseLocation) == Android.Content.PM.Permission.Granted;
                 // Coarse location alone is accepted, since the user may grant only approximate
                 // location.
-                allowed = (permission == PermissionStatus.Granted || coarse) && NavigationPolicy.CanRequestLocation(origin, handler.PlatformView.Url);
+                allowed = (permission == PermissionStatus.Granted || coarse) && NavigationPolicy.CanRequestLocation(origin, ((Android.Webkit.WebView)handler.PlatformView).Url);
             }
         }
         catch (Exception)

@@ -14,8 +14,8 @@ public static class MauiProgram
         var app = MauiApp.CreateBuilder().UseMauiApp<App>();
         WebViewHandler.Mapper.AppendToMapping("NodeMaps", (handler, view) =>
         {
-            handler.PlatformView.Settings.SetGeolocationEnabled(true);
-            handler.PlatformView.SetWebChromeClient(new NodeMapChromeClient(handler));
+            ((Android.Webkit.WebView)handler.PlatformView).Settings.SetGeolocationEnabled(true);
+            ((Android.Webkit.WebView)handler.PlatformView).SetWebChromeClient(new NodeMapChromeClient(handler));
         });
         return app.Build();
     }

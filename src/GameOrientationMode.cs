@@ -1,0 +1,8 @@
+namespace BranoNex;
+
+public enum GameOrientationMode
+{
+    Automatic,
+    Portrait,
+    Landscape,
+}
