@@ -56,7 +56,43 @@ public sealed partial class MainPage : ContentPage
 
     async Task ImportPhonePhotos()
     {
-        return;
+        // Only one import runs at a time, and only while a node page is shown and unlocked; the
+        // target folder comes from that page's /Folders/View query.
+        if (photoImport is not null || locking || deviceLock.IsVisible || NavigationPolicy.NodeOrigin(loadedNodePage) is not { } origin)
+            return;
+        var target = System.Web.HttpUtility.ParseQueryString(new Uri(loadedNodePage!).Query);
+        var cancellation = photoImport = new CancellationTokenSource();
+        try
+        {
+            var csrf = await EvaluateDocumentScriptAsync("document.querySelector('input[name=__RequestVerificationToken]')?.value") ?? "";
+            var photos = await MediaPicker.Default.PickPhotosAsync();
+            // Nothing picked ends the import quietly.
+            if (photos is not { Count: > 0 })
+                return;
+            // The uploader signs in with the web view's cookies for the node, and keeps its resume
+            // sessions in Preferences, where an empty value means none.
+            using var http = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { BaseAddress = new Uri(origin) };
+            if (CookieManager.Instance?.GetCookie(origin) is { } cookies)
+                http.DefaultRequestHeaders.Add("Cookie", cookies);
+            var uploader = new PhotoChunkUploader(http, csrf, key => Preferences.Default.Get(key, ""), (key, value) => Preferences.Default.Set(key, value));
+            foreach (var photo in photos)
+                await uploader.Upload(photo.FullPath, photo.FileName, target["folder"] ?? "", target["storage"] ?? "", message => PublishPhotoProgress(message, true), cancellation.Token);
+            PublishPhotoProgress($"Import finished: {photos.Count} photos are on your node.", false);
+        }
+        catch (OperationCanceledException)
+        {
+            PublishPhotoProgress("Import paused. Start it again to resume where it stopped.", false);
+        }
+        catch (Exception error)
+        {
+            PublishPhotoProgress(error.Message, false);
+        }
+        finally
+        {
+            if (ReferenceEquals(photoImport, cancellation))
+                photoImport = null;
+            cancellation.Dispose();
+        }
     }
 
     void PausePhotoImport() => photoImport?.Cancel();

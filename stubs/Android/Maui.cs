@@ -92,6 +92,8 @@ namespace Microsoft.Maui
 
         protected internal override void OnDestroy()
         {
+            // The shown page goes away with its activity.
+            if (window is Controls.Window { Page: { } page }) ((IPageController)page).SendDisappearing();
             window?.Destroying();
             if (ApplicationModel.Platform.CurrentActivity == this) ApplicationModel.Platform.CurrentActivity = null;
             base.OnDestroy();
