@@ -116,7 +116,7 @@ public sealed partial class MainPage : ContentPage
     readonly Microsoft.Maui.Controls.Label lockStatus;
 
     readonly Button unlock;
-    string retryUrl = "https://central.example/Account/Login?mobile=true";
+    string retryUrl = NavigationPolicy.EntryUrl;
     bool locking;
     CancellationTokenSource? tvScan;
     string? loadedNodePage;
@@ -199,10 +199,10 @@ public sealed partial class MainPage : ContentPage
             // fallback can run again.
             recoveryAttempts.Clear();
             triedRemembered = false;
-            web.Source = "https://central.example/Account/Login?mobile=true";
+            web.Source = NavigationPolicy.EntryUrl;
         };
         var connectCentral = new Button { Text = "Connect through IxvoVik", LineBreakMode = LineBreakMode.WordWrap };
-        connectCentral.Clicked += (_, _) => web.Source = "https://central.example/Account/Login?mobile=true";
+        connectCentral.Clicked += (_, _) => web.Source = NavigationPolicy.EntryUrl;
         recovery = new()
         {
             Content = new VerticalStackLayout
@@ -395,7 +395,7 @@ public sealed partial class MainPage : ContentPage
             // Retrying a central handoff would replay a one-time step, so the retry target becomes
             // the central login instead.
             retryUrl = new Uri(e.Url).AbsolutePath.Equals("/Account/CentralHandoff", StringComparison.OrdinalIgnoreCase)
-                ? "https://central.example/Account/Login?mobile=true"
+                ? NavigationPolicy.EntryUrl
                 : e.Url;
             if (new Uri(e.Url).AbsolutePath.Equals("/Account/Login", StringComparison.OrdinalIgnoreCase))
                 web.IsVisible = true;
@@ -622,7 +622,7 @@ public sealed partial class MainPage : ContentPage
             // credentials.
             CookieManager.Instance?.RemoveAllCookies(null);
             CookieManager.Instance?.Flush();
-            string origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? rememberedFallback ?? "https://central.example/Account/Login?mobile=true";
+            string origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? rememberedFallback ?? NavigationPolicy.EntryUrl;
             web.Source = origin.TrimEnd('/') + "/Account/Login?ReturnUrl=%2FMobile&locked=true";
         }
         finally { locking = false; }

@@ -86,7 +86,12 @@ namespace Microsoft.Maui
             web.Handler = handler;
         }
 
-        protected internal override void OnResume() { base.OnResume(); window?.Resumed(); }
+        protected internal override void OnResume()
+        {
+            base.OnResume();
+            window?.Resumed();
+            if (window is Controls.Window { IsActivated: false }) window.Activated();
+        }
         protected internal override void OnPause() { window?.Deactivated(); base.OnPause(); }
         protected internal override void OnStop() { window?.Stopped(); base.OnStop(); }
 

@@ -70,6 +70,7 @@ namespace Android.Webkit
         public WebSettings Settings { get; } = new();
         public WebChromeClient? WebChromeClient { get; private set; }
         public string? Url { get; private set; }
+        public int Progress { get; private set; } = 100;
 
         public void SetWebChromeClient(WebChromeClient? chrome) => WebChromeClient = chrome;
         public void SetWebViewClient(WebViewClient value) => client = value;
@@ -86,6 +87,7 @@ namespace Android.Webkit
         {
             if (client.ShouldOverrideUrlLoading(this, url, back)) return;
             var load = ++loads;
+            Progress = 10;
             string? html = null;
             try
             {
@@ -102,6 +104,7 @@ namespace Android.Webkit
                 if (back) history.RemoveAt(history.Count - 1);
                 else history.Add(url);
             }
+            Progress = 100;
             client.OnPageFinished(this, url, back, html is null);
         }
 
@@ -116,10 +119,14 @@ namespace Android.Webkit
                 return value switch
                 {
                     null => "null",
+                    string text => text,
+                    bool flag => flag ? "true" : "false",
+                    double or int or long => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!,
                     Jint.Native.JsValue js when js.IsNull() || js.IsUndefined() => "null",
                     Jint.Native.JsValue js when js.IsString() => js.AsString(),
-                    Jint.Native.JsValue js when js.IsObject() => new Jint.Native.Json.JsonSerializer(scripting.GetOrCreateJint(document)).Serialize(js).ToString(),
-                    _ => value.ToString()!,
+                    Jint.Native.JsValue js => new Jint.Native.Json.JsonSerializer(scripting.GetOrCreateJint(document)).Serialize(js).ToString(),
+                    // A host object such as a DOM node has no text form.
+                    _ => "null",
                 };
             }
             catch (Exception) { return "null"; }

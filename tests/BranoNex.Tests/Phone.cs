@@ -93,7 +93,7 @@ static class Phone
     public static async Task Go(this MainActivity activity, string url, string? arrive = null)
     {
         Main(() => activity.Web().LoadUrl(url));
-        if (arrive is not null) await Until(() => activity.Web().Url == arrive);
+        if (arrive is not null) await Until(() => activity.Web().Progress == 100 && activity.Web().Url == arrive);
     }
 
     public static string? Eval(this MainActivity activity, string script) => Main(() => activity.Web().Evaluate(script));
