@@ -98,6 +98,8 @@ public static class PhoneLocationClient
     await gate.WaitAsync();
     try
     {
+      // A refresh that waited at the gate may find the binding wiped by a revocation meanwhile.
+      if (binding is null) return;
       // The pending choice is sent first and cleared only after the node accepts it; on failure it
       // stays stored and is retried on the next Refresh.
       if (binding.PendingSharing is { } desired)

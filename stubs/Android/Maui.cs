@@ -70,12 +70,26 @@ namespace Microsoft.Maui
             if (window is Controls.Window controls)
             {
                 // Each MAUI WebView on a shown page gets the stand-in web view as its platform view.
-                controls.DescendantAdded += (_, e) => Attach(e.Element, context);
+                controls.DescendantAdded += (_, e) => { Attach(e.Element, context); Follow(e.Element); };
                 foreach (var element in ((IVisualTreeElement)controls).GetVisualTreeDescendants()) Attach(element, context);
             }
             window.Created();
             window.Activated();
             if (window is Controls.Window { Page: { } page }) ((IPageController)page).SendAppearing();
+        }
+
+        /// <summary>As Android's navigation view does, a page pushed or popped disappears and the one shown appears.</summary>
+        static void Follow(object element)
+        {
+            if (element is not Controls.NavigationPage navigation) return;
+            navigation.PropertyChanging += (_, e) =>
+            {
+                if (e.PropertyName == nameof(Controls.NavigationPage.CurrentPage)) ((IPageController?)navigation.CurrentPage)?.SendDisappearing();
+            };
+            navigation.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(Controls.NavigationPage.CurrentPage)) ((IPageController?)navigation.CurrentPage)?.SendAppearing();
+            };
         }
 
         void Attach(object element, IMauiContext context)
