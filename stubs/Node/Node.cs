@@ -33,6 +33,8 @@ public sealed class Node
     public List<Phone> Phones { get; } = [];
     /// <summary>Files stored by photo import, by folder/name.</summary>
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
+    /// <summary>How long the node takes to answer a chunk it has taken.</summary>
+    public TimeSpan ChunkDelay { get; set; }
     /// <summary>The offsets of every chunk received, in order.</summary>
     public ConcurrentQueue<long> ChunkOffsets { get; } = new();
 
@@ -180,6 +182,7 @@ public sealed class Node
                         upload.Data.Write(chunk);
                     }
                 }
+                await Task.Delay(ChunkDelay);
                 break;
             case "CompleteChunkUpload" when uploads.TryGetValue(json?["id"]?.GetValue<string>() ?? "", out upload):
                 lock (upload)
