@@ -51,6 +51,7 @@ public class WebShellTests
     {
         var node = Phone.Server.AddNode("Cabin");
         var main = await Phone.OpenMain();
+        Preferences.Default.Remove("ixvovik.discovery-cache-v1");
         await main.Go(node.Origin + "/Account/Login", node.Origin + "/Account/Login");
         node.Unreachable = true;
         await main.Go(node.Origin + "/Photos");
