@@ -25,3 +25,26 @@ public class ServiceTests
         Phone.Main(() => NativePhoneLocation.Stop());
     }
 }
+
+public class NodeMapTests : Android.Webkit.GeolocationPermissions.ICallback
+{
+    readonly TaskCompletionSource<bool> answer = new();
+    public void Invoke(string? origin, bool allow, bool retain) => answer.TrySetResult(allow);
+
+    [Theory]
+    [InlineData("https://ixvovik.com")]
+    [InlineData(null)]
+    public async Task MapLocationPromptsAreAnsweredAndDeniedWithoutAGrant(string? origin)
+    {
+        var main = await Phone.OpenMain();
+        var mobile = Phone.Home.Origin + "/Mobile";
+        await main.Go(mobile, mobile);
+        var web = main.Web();
+        Assert.True(web.Settings.GeolocationEnabled);
+        // The node's own origin reaches MAUI's portable Permissions, which throws here: the page is still answered.
+        Phone.Main(() => web.WebChromeClient!.OnGeolocationPermissionsShowPrompt(origin ?? Phone.Home.Origin, this));
+        Assert.False(await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.IsType<NodeMapChromeClient>(web.WebChromeClient);
+        Phone.Close(main);
+    }
+}
