@@ -46,4 +46,22 @@ public class PhotoImportTests
         Phone.Close(main);
         File.Delete(Path.Combine(Phone.Photos, "c.jpg"));
     }
+
+    [Fact]
+    public async Task StoppingTheWindowPausesAnImport()
+    {
+        var node = Phone.Server.AddNode("Stopped");
+        File.WriteAllBytes(Path.Combine(Phone.Photos, "d.jpg"), RandomNumberGenerator.GetBytes(100));
+        node.ChunkDelay = TimeSpan.FromSeconds(5);
+        var main = await Phone.OpenMain();
+        var folder = node.Origin + "/Folders/View?storage=main&folder=Camera";
+        await main.Go(folder, folder);
+        await main.Go("ixvovik://import-photos");
+        await Phone.Until(() => !node.ChunkOffsets.IsEmpty);
+        Phone.Main(() => { Phone.Android.CallActivityOnPause(main); Phone.Android.CallActivityOnStop(main); });
+        await Phone.Until(() => main.Eval("window.photoImport")?.Contains("Import paused.") == true);
+        Assert.Empty(node.Files);
+        Phone.Main(() => Phone.Android.CallActivityOnDestroy(main));
+        File.Delete(Path.Combine(Phone.Photos, "d.jpg"));
+    }
 }
