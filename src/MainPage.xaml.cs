@@ -622,7 +622,7 @@ public sealed partial class MainPage : ContentPage
             // credentials.
             CookieManager.Instance?.RemoveAllCookies(null);
             CookieManager.Instance?.Flush();
-            string origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? rememberedFallback ?? NavigationPolicy.EntryUrl;
+            string origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? NavigationPolicy.NodeOrigin(rememberedFallback) ?? NavigationPolicy.EntryUrl;
             web.Source = origin.TrimEnd('/') + "/Account/Login?ReturnUrl=%2FMobile&locked=true";
         }
         finally { locking = false; }

@@ -83,7 +83,7 @@ public class WebShellTests
         await Phone.Until(() => main.Web().Url == signIn);
         Assert.NotNull(Phone.Main(() => main.Shown()!.Find<Label>(l => l.Text == "Use your IxvoVik username and password to unlock this app.")));
         Assert.Null(Android.Webkit.CookieManager.Instance!.GetCookie(Phone.Home.Origin));
-        await main.Go(Mobile, Mobile);
+        await main.Go(Phone.Home.Origin + "/Account/Login", Phone.Home.Origin + "/Account/Login");
         await main.Go("ixvovik://lock", signIn);
         Assert.Contains("Sign in again", main.Web().Text);
         Phone.Close(main);
