@@ -69,9 +69,10 @@ namespace Microsoft.Maui
             window = MauiApplication.Current.Application.CreateWindow(new ActivationState(context));
             if (window is Controls.Window controls)
             {
-                // Each MAUI WebView on a shown page gets the stand-in web view as its platform view.
-                controls.DescendantAdded += (_, e) => { Attach(e.Element, context); Follow(e.Element); };
-                foreach (var element in ((IVisualTreeElement)controls).GetVisualTreeDescendants()) Attach(element, context);
+                // Each MAUI WebView on a shown page gets the stand-in web view as its platform view, and each
+                // NavigationPage is followed as it pushes and pops.
+                controls.DescendantAdded += (_, e) => Show(e.Element, context);
+                foreach (var element in ((IVisualTreeElement)controls).GetVisualTreeDescendants()) Show(element, context);
             }
             window.Created();
             window.Activated();
@@ -92,8 +93,9 @@ namespace Microsoft.Maui
             };
         }
 
-        void Attach(object element, IMauiContext context)
+        void Show(object element, IMauiContext context)
         {
+            Follow(element);
             if (element is not Controls.WebView { Handler: null } web) return;
             var handler = new Android.Webkit.StandInWebViewHandler(this);
             handler.SetMauiContext(context);

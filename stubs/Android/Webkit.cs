@@ -4,7 +4,6 @@
 using System.Net;
 using AngleSharp;
 using AngleSharp.Scripting;
-using Jint;
 using Microsoft.Maui;
 using Microsoft.Maui.Handlers;
 
@@ -114,18 +113,13 @@ namespace Android.Webkit
             if (document is null) return "null";
             try
             {
-                var scripting = browser.GetService<JsScriptingService>()!;
-                var value = scripting.EvaluateScript(document, script, "text/javascript", document.Url);
+                var engine = browser.GetService<JsScriptingService>()!.GetOrCreateJint(document);
+                var value = engine.Evaluate(script);
                 return value switch
                 {
-                    null => "null",
-                    string text => text,
-                    bool flag => flag ? "true" : "false",
-                    double or int or long => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!,
-                    Jint.Native.JsValue js when js.IsNull() || js.IsUndefined() => "null",
-                    Jint.Native.JsValue js when js.IsString() => js.AsString(),
-                    Jint.Native.JsValue js => new Jint.Native.Json.JsonSerializer(scripting.GetOrCreateJint(document)).Serialize(js).ToString(),
-                    // A host object such as a DOM node has no text form.
+                    Jint.Native.JsString or Jint.Native.JsBoolean or Jint.Native.JsNumber => value.ToString(),
+                    Jint.Native.JsObject or Jint.Native.JsArray => new Jint.Native.Json.JsonSerializer(engine).Serialize(value).ToString(),
+                    // null, undefined, and a host object such as a DOM node have no text form.
                     _ => "null",
                 };
             }
