@@ -143,6 +143,7 @@ namespace Android
         public static class Permission
         {
             public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
+            public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
         }
     }
 }
@@ -292,8 +293,12 @@ namespace Android.Locations
 
         public bool IsProviderEnabled(string provider) { lock (listeners) return enabled.GetValueOrDefault(provider); }
 
+        /// <summary>As on Android, GPS needs fine location and the other providers coarse location.</summary>
         public void RequestLocationUpdates(string provider, long minTimeMs, float minDistanceM, ILocationListener listener, Android.OS.Looper looper)
         {
+            var needed = provider == GpsProvider ? Manifest.Permission.AccessFineLocation : Manifest.Permission.AccessCoarseLocation;
+            if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Android.App.Application.Context, needed) != Android.Content.PM.Permission.Granted)
+                throw new Java.Lang.SecurityException(provider + " location requires " + needed);
             lock (listeners) listeners.Add((provider, listener, looper));
         }
 
@@ -345,7 +350,16 @@ namespace AndroidX.Core.Content
 {
     public static class ContextCompat
     {
-        /// <summary>The stand-in phone has granted no runtime permission.</summary>
-        public static Android.Content.PM.Permission CheckSelfPermission(Android.Content.Context context, string permission) => Android.Content.PM.Permission.Denied;
+        /// <summary>
+        /// What the person answered to Android's location dialog, from IXVOVIK_PHONE_LOCATION, read when asked: precise grants
+        /// fine and coarse location, approximate coarse location only; unset or anything else grants nothing.
+        /// </summary>
+        public static Android.Content.PM.Permission CheckSelfPermission(Android.Content.Context context, string permission) =>
+            (Environment.GetEnvironmentVariable("IXVOVIK_PHONE_LOCATION"), permission) switch
+            {
+                ("precise", Android.Manifest.Permission.AccessFineLocation or Android.Manifest.Permission.AccessCoarseLocation)
+                    or ("approximate", Android.Manifest.Permission.AccessCoarseLocation) => Android.Content.PM.Permission.Granted,
+                _ => Android.Content.PM.Permission.Denied,
+            };
     }
 }

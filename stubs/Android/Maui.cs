@@ -12,6 +12,17 @@ namespace Microsoft.Maui.ApplicationModel
     {
         public static Android.App.Activity? CurrentActivity { get; set; }
     }
+
+    /// <summary>MAUI's Android permission requests: the person's answer to Android's dialog is what Android then reports.</summary>
+    public static class Permissions
+    {
+        /// <summary>Fine and coarse location, as MAUI's Android build asks for them.</summary>
+        public class LocationWhenInUse;
+
+        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : LocationWhenInUse =>
+            Task.FromResult(AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Android.App.Application.Context, global::Android.Manifest.Permission.AccessFineLocation)
+                == global::Android.Content.PM.Permission.Granted ? PermissionStatus.Granted : PermissionStatus.Denied);
+    }
 }
 
 namespace Microsoft.Maui

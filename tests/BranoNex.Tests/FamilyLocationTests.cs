@@ -34,8 +34,8 @@ public class FamilyLocationTests
         return phone;
     }
 
-    static void Locate(string provider, DateTime at, double latitude = 47.1) => Locations.SetTestProviderLocation(provider,
-        new global::Android.Locations.Location(provider) { Latitude = latitude, Longitude = 8.5, Accuracy = 12, Time = new DateTimeOffset(at).ToUnixTimeMilliseconds() });
+    static void Locate(string provider, DateTime at) => Locations.SetTestProviderLocation(provider,
+        new global::Android.Locations.Location(provider) { Latitude = 47.1, Longitude = 8.5, Accuracy = 12, Time = new DateTimeOffset(at).ToUnixTimeMilliseconds() });
 
     static void StartService() => Phone.Main(() => Android.StartForegroundService(new Intent(Android, typeof(PhoneLocationService))));
 
@@ -71,20 +71,7 @@ public class FamilyLocationTests
     }
 
     [Fact]
-    public async Task SharingSwitchSetsTheNodeFlagAndReachesThePermissionRequest()
-    {
-        var (main, page) = await OpenLocationPage();
-        var phone = await Connected(main, page, sharing: false);
-        Phone.Main(() => page.Find<Switch>().IsToggled = true);
-        await Phone.Until(() => main.Screen().Contains("not implemented in the portable version"));
-        Assert.True(phone.Enabled);
-        Phone.Main(() => page.Find<Switch>().IsToggled = false);
-        await Phone.Until(() => !phone.Enabled);
-        await Done(main);
-    }
-
-    [Fact]
-    public async Task BackgroundSharingSendsFreshLocationsUntilTheNodeTurnsItOff()
+    public async Task BackgroundSharingStopsWhenTheNodeTurnsItOffAndTheSwitchStartsItAgain()
     {
         var (main, page) = await OpenLocationPage();
         var phone = await Connected(main, page, sharing: true);
@@ -97,18 +84,21 @@ public class FamilyLocationTests
         await Phone.Until(() => Locations.GetListeners(LocationManager.GpsProvider).Length == 0);
         Assert.Null(await SecureStorage.Default.GetAsync("ixvovik.location-pending-v1"));
         Assert.Empty(phone.Positions);
-        phone.Enabled = true;
-        await Phone.Main(() => PhoneLocationClient.Refresh());
-        StartService();
-        Locate(LocationManager.NetworkProvider, DateTime.UtcNow, latitude: 46.9);
+        Phone.Main(() => page.Find<Switch>().IsToggled = true);
+        await Phone.Until(() => Locations.GetListeners(LocationManager.GpsProvider).Length == 1);
+        Locate(LocationManager.NetworkProvider, DateTime.UtcNow);
         await Phone.Until(() => phone.Positions.Count == 1);
-        Assert.Equal(46.9, phone.Positions.Single()["latitude"]!.GetValue<double>());
-        Assert.NotNull(phone.ReceivedUtc);
+        Assert.Equal(47.1, phone.Positions.Single()["latitude"]!.GetValue<double>());
+        Phone.Main(() => page.Find<Switch>().IsToggled = false);
+        await Phone.Until(() => !phone.Enabled && Locations.GetListeners(LocationManager.GpsProvider).Length == 0);
+        Phone.Location(null);
+        Phone.Main(() => page.Find<Switch>().IsToggled = true);
+        await Phone.Until(() => phone.Health.Contains("permission-denied"));
         await Done(main);
     }
 
     [Fact]
-    public async Task HealthReportsReachTheNodeAndWaitForItWhenUnreachable()
+    public async Task HealthReportsWaitForAnUnreachableNodeUntilTheAppStartsWithSharingOn()
     {
         var (main, page) = await OpenLocationPage();
         var phone = await Connected(main, page, sharing: true);
@@ -119,7 +109,8 @@ public class FamilyLocationTests
         Locations.SetTestProviderEnabled(LocationManager.NetworkProvider, false);
         await Phone.Until(() => SecureStorage.Default.GetAsync("ixvovik.location-health-v1").Result == "location-unavailable");
         Phone.Home.Unreachable = false;
-        Phone.Main(() => { Phone.Android.CallActivityOnPause(main); Phone.Android.CallActivityOnResume(main); });
+        Phone.Close(main);
+        main = Phone.Open();
         await Phone.Until(() => phone.Health.Count >= 2);
         Assert.All(phone.Health, status => Assert.Equal("location-unavailable", status));
         Locations.SetTestProviderEnabled(LocationManager.GpsProvider, true);
@@ -149,8 +140,11 @@ public class FamilyLocationTests
         await main.Go(mobile, mobile);
         var code = Phone.Home.ConnectLink("Sam", child: false).Split("#phone=")[1];
         var before = Phone.Home.Phones.Count;
+        var web = main.Web();
         await main.Go("ixvovik://connect-location?code=" + code);
-        await Phone.Until(() => Phone.Home.Phones.Count > before && Phone.Home.Phones.Last().Enabled);
+        await Phone.Until(() => main.Shown() is PhoneLocationPage);
+        Assert.True(Phone.Home.Phones.Count > before && Phone.Home.Phones.Last().Enabled);
+        Assert.Equal("true", Phone.Main(() => web.Evaluate("window.IxvoVikNativeLocation")));
         Assert.Equal(Phone.Home.Origin, Phone.Main(() => PhoneLocationClient.Binding?.Origin));
         await Done(main);
     }

@@ -23,6 +23,7 @@ static class Phone
     {
         Environment.SetEnvironmentVariable("IXVOVIK_PHONE_DATA", Directory.CreateTempSubdirectory().FullName);
         Environment.SetEnvironmentVariable("IXVOVIK_PHONE_PHOTOS", Photos);
+        Location("precise");
         global::Android.Runtime.AndroidEnvironment.UnhandledExceptionRaiser += (_, e) => { lock (Crashes) Crashes.Add(e.Exception); e.Handled = true; };
         Server = NodeServer.StartAsync(proxyPort: new Uri(Environment.GetEnvironmentVariable("HTTPS_PROXY")!).Port).GetAwaiter().GetResult();
         Home = Server.AddNode();
@@ -58,20 +59,24 @@ static class Phone
         }
     }
 
-    /// <summary>A new MainActivity, created and resumed as Android does.</summary>
+    /// <summary>A new MainActivity, created and resumed as Android does; location is granted.</summary>
     public static MainActivity Open()
     {
+        Location("precise");
         var activity = new MainActivity();
         Main(() => { Android.CallActivityOnCreate(activity, null); Android.CallActivityOnResume(activity); });
         return activity;
     }
 
-    public static void Close(MainActivity activity) => Main(() =>
+    /// <summary>Closes the activity as Android does; nothing may have escaped the app on the main thread.</summary>
+    public static void Close(MainActivity activity)
     {
-        Android.CallActivityOnPause(activity);
-        Android.CallActivityOnStop(activity);
-        Android.CallActivityOnDestroy(activity);
-    });
+        Main(() => { Android.CallActivityOnPause(activity); Android.CallActivityOnStop(activity); Android.CallActivityOnDestroy(activity); });
+        lock (Crashes) try { Assert.Empty(Crashes); } finally { Crashes.Clear(); }
+    }
+
+    /// <summary>The person's answer to Android's location dialog.</summary>
+    public static void Location(string? answer) => Environment.SetEnvironmentVariable("IXVOVIK_PHONE_LOCATION", answer);
 
     public static Page? Shown(this MainActivity activity) => activity.Window?.Page is NavigationPage navigation ? navigation.CurrentPage : activity.Window?.Page;
 

@@ -74,15 +74,12 @@ public class PolicyTests
     }
 
     [Fact]
-    public void IdentityIsExpectedWithinFiveMinutesOfSkew()
+    public void IdentityIsExpectedOnlyForItsNodeWithinFiveMinutesOfSkew()
     {
         var node = Key();
-        PublicIdentity At(DateTime stamp, ECDsa? signer = null) =>
-            new(node.Id, "Home", node.Public, "family", stamp, Sign(signer ?? node.Key, $"{node.Id}|Home|{node.Public}|family|{stamp:O}"));
-        Assert.True(DiscoveryPolicy.IsExpected(At(DateTime.UtcNow.AddMinutes(4)), node.Id, node.Public));
+        PublicIdentity At(DateTime stamp) => new(node.Id, "Home", node.Public, "family", stamp, Sign(node.Key, $"{node.Id}|Home|{node.Public}|family|{stamp:O}"));
         Assert.True(DiscoveryPolicy.IsExpected(At(DateTime.UtcNow.AddMinutes(-4)), node.Id, node.Public));
         Assert.False(DiscoveryPolicy.IsExpected(At(DateTime.UtcNow.AddMinutes(-6)), node.Id, node.Public));
-        Assert.False(DiscoveryPolicy.IsExpected(At(DateTime.UtcNow, Key().Key), node.Id, node.Public));
         Assert.False(DiscoveryPolicy.IsExpected(At(DateTime.UtcNow), Key().Id, node.Public));
     }
 

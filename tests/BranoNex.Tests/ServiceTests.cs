@@ -32,19 +32,20 @@ public class NodeMapTests : Android.Webkit.GeolocationPermissions.ICallback
     public void Invoke(string? origin, bool allow, bool retain) => answer.TrySetResult(allow);
 
     [Theory]
-    [InlineData("https://ixvovik.com")]
-    [InlineData(null)]
-    public async Task MapLocationPromptsAreAnsweredAndDeniedWithoutAGrant(string? origin)
+    [InlineData(null, "precise", true)]
+    [InlineData(null, "approximate", true)]
+    [InlineData(null, null, false)]
+    [InlineData("https://ixvovik.com", "precise", false)]
+    public async Task MapLocationPromptsAllowOnlyTheNodeWithLocationGranted(string? origin, string? granted, bool allowed)
     {
         var main = await Phone.OpenMain();
         var mobile = Phone.Home.Origin + "/Mobile";
         await main.Go(mobile, mobile);
         var web = main.Web();
         Assert.True(web.Settings.GeolocationEnabled);
-        // The node's own origin reaches MAUI's portable Permissions, which throws here: the page is still answered.
+        Phone.Location(granted);
         Phone.Main(() => web.WebChromeClient!.OnGeolocationPermissionsShowPrompt(origin ?? Phone.Home.Origin, this));
-        Assert.False(await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.IsType<NodeMapChromeClient>(web.WebChromeClient);
+        Assert.Equal(allowed, await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Phone.Close(main);
     }
 }
