@@ -1,8 +1,13 @@
 // Stand-in for Android's WebView (Android.Webkit) and MAUI's Android WebView handler: these machines have no Android.
 // It fetches pages with HttpClient (proxy and certificate from the process's settings), parses them with AngleSharp
-// and runs their scripts with AngleSharp.Js. It decides nothing for the app. See README.md.
+// (with AngleSharp.Css for element style) and runs their scripts with AngleSharp.Js, with localStorage. As on Android,
+// each navigation a page starts comes to the app. It decides nothing for the app. See README.md.
+using System.Collections.Concurrent;
 using System.Net;
 using AngleSharp;
+using AngleSharp.Browser;
+using AngleSharp.Dom;
+using AngleSharp.Io;
 using AngleSharp.Scripting;
 using Microsoft.Maui;
 using Microsoft.Maui.Handlers;
@@ -56,16 +61,22 @@ namespace Android.Webkit
         public void Flush() { }
     }
 
-    public class WebView(Android.Content.Context context)
+    public class WebView
     {
         static readonly HttpClient http = new(new SocketsHttpHandler { CookieContainer = CookieManager.Instance!.Jar }) { Timeout = TimeSpan.FromSeconds(15) };
-        readonly IBrowsingContext browser = BrowsingContext.New(Configuration.Default.WithJs());
+        readonly IBrowsingContext browser;
         readonly List<string> history = [];
-        AngleSharp.Dom.IDocument? document;
+        IDocument? document;
         WebViewClient client = new();
         int loads;
 
-        public Android.Content.Context? Context { get; } = context;
+        public WebView(Android.Content.Context context)
+        {
+            Context = context;
+            browser = BrowsingContext.New(Configuration.Default.WithJs().WithCss().With<INavigationHandler>(_ => new PageNavigation(this)));
+        }
+
+        public Android.Content.Context? Context { get; }
         public WebSettings Settings { get; } = new();
         public WebChromeClient? WebChromeClient { get; private set; }
         public string? Url { get; private set; }
@@ -98,6 +109,8 @@ namespace Android.Webkit
             if (load != loads) return;
             if (html is not null)
             {
+                // The page's scripts get its origin's localStorage.
+                browser.GetService<JsScriptingService>()!.External["localStorage"] = Storage.For(new Uri(url).GetLeftPart(UriPartial.Authority));
                 document = await browser.OpenAsync(response => response.Content(html).Address(url));
                 Url = url;
                 if (back) history.RemoveAt(history.Count - 1);
@@ -128,6 +141,38 @@ namespace Android.Webkit
 
         /// <summary>What the screen shows of the current page: its document's text.</summary>
         public string? Text => document?.Body?.TextContent;
+
+        /// <summary>
+        /// A navigation that the page starts (a link, location.href, assign or replace) goes to the web view's own load, as
+        /// Android hands it to shouldOverrideUrlLoading; the page keeps its address until a new page replaces it.
+        /// </summary>
+        sealed class PageNavigation(WebView web) : INavigationHandler
+        {
+            public bool SupportsProtocol(string protocol) => protocol != "javascript";
+
+            public Task<IDocument> NavigateAsync(DocumentRequest request, CancellationToken token)
+            {
+                // location.href and the like have already given the page the target as its address.
+                if (request.Source is Document page && page == web.document && web.Url is { } url) page.DocumentUrl.Href = url;
+                var target = request.Target.Href;
+                Android.OS.Looper.MainLooper!.Post(_ => web.LoadUrl(target), null);
+                return Task.FromResult(web.document!);
+            }
+        }
+    }
+
+    /// <summary>An origin's localStorage, kept for the app's process.</summary>
+    public sealed class Storage
+    {
+        static readonly ConcurrentDictionary<string, Storage> origins = new();
+        readonly ConcurrentDictionary<string, string> items = new();
+
+        public static Storage For(string origin) => origins.GetOrAdd(origin, _ => new());
+
+        public string? GetItem(string key) => items.GetValueOrDefault(key);
+        public void SetItem(string key, Jint.Native.JsValue value) => items[key] = Jint.Runtime.TypeConverter.ToString(value);
+        public void RemoveItem(string key) => items.TryRemove(key, out _);
+        public void Clear() => items.Clear();
     }
 
     /// <summary>MAUI's Android WebView handler: the MAUI WebView's requests go to the stand-in web view and its loads come back as Navigating/Navigated.</summary>

@@ -40,7 +40,9 @@ public class WebShellTests
         {
             await main.Go("ixvovik://tablet-desktop", Phone.Home.Origin + "/");
             await main.Go(Phone.Home.Origin + "/", Phone.Home.Origin + "/");
-            await main.Go("ixvovik://tablet-mobile", Mobile);
+            await Phone.Until(() => main.Eval("document.getElementById('ixvovik-tablet-layout') !== null") == "true");
+            main.Eval("document.getElementById('ixvovik-tablet-layout').click()");
+            await Phone.Until(() => main.Web().Progress == 100 && main.Web().Url == Mobile);
         }
         finally { Environment.SetEnvironmentVariable("IXVOVIK_DEVICE_IDIOM", null); }
         Phone.Close(main);
@@ -90,7 +92,7 @@ public class WebShellTests
     }
 
     [Fact]
-    public async Task OrientationSignalsApplyOnlyOnNodePages()
+    public async Task OrientationSignalsApplyOnlyOnNodePagesAndFollowTheirGame()
     {
         var main = await Phone.OpenMain();
         await main.Go("ixvovik://game-orientation-landscape");
@@ -99,13 +101,16 @@ public class WebShellTests
         await main.Go("ixvovik://game-controller-landscape");
         await Phone.Until(() => main.RequestedOrientation == ScreenOrientation.SensorLandscape);
         await main.Go(Mobile, Mobile);
-        await main.Go("ixvovik://game-orientation-portrait");
-        await Phone.Until(() => main.RequestedOrientation == ScreenOrientation.Portrait);
+        await Phone.Until(() => main.RequestedOrientation == ScreenOrientation.Unspecified);
+        main.Eval("document.body.classList.add('game-controller-open')");
+        await Phone.Until(() => main.RequestedOrientation == ScreenOrientation.SensorLandscape);
+        main.Eval("document.body.classList.remove('game-controller-open')");
+        await Phone.Until(() => main.RequestedOrientation == ScreenOrientation.Unspecified);
         Phone.Close(main);
     }
 
     [Fact]
-    public async Task PhoneIdAndThemeReachTheNodePage()
+    public async Task PhoneIdAndThemeReachTheNodePageUnlessItMatchesTheNode()
     {
         var main = await Phone.OpenMain();
         await main.Go(Mobile, Mobile);
@@ -113,6 +118,13 @@ public class WebShellTests
         await Phone.Until(() => main.Eval("document.querySelector('[data-phone-id]').textContent") == id);
         Assert.Equal("false", main.Eval("String(document.getElementById('phoneDetails').hidden)"));
         Assert.Equal("light", main.Eval("document.documentElement.dataset.theme"));
+        main.Eval("localStorage.setItem('ixvovik-phone-match-node-theme-v1', true); document.documentElement.dataset.theme = 'node'");
+        Phone.Main(() => Application.Current!.UserAppTheme = AppTheme.Dark);
+        await Task.Delay(500);
+        Assert.Equal("node", main.Eval("document.documentElement.dataset.theme"));
+        main.Eval("localStorage.clear()");
+        Phone.Main(() => Application.Current!.UserAppTheme = AppTheme.Unspecified);
+        await Phone.Until(() => main.Eval("document.documentElement.dataset.theme") == "light");
         Phone.Close(main);
     }
 }
