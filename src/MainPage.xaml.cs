@@ -622,8 +622,8 @@ public sealed partial class MainPage : ContentPage
             // credentials.
             CookieManager.Instance?.RemoveAllCookies(null);
             CookieManager.Instance?.Flush();
-            string origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? NavigationPolicy.NodeOrigin(rememberedFallback) ?? NavigationPolicy.EntryUrl;
-            web.Source = origin.TrimEnd('/') + "/Account/Login?ReturnUrl=%2FMobile&locked=true";
+            string? origin = NavigationPolicy.RememberAfterNavigation(retryUrl) ?? NavigationPolicy.NodeOrigin(rememberedFallback);
+            web.Source = origin is null ? NavigationPolicy.EntryUrl : origin.TrimEnd('/') + "/Account/Login?ReturnUrl=%2FMobile&locked=true";
         }
         finally { locking = false; }
     }

@@ -74,7 +74,9 @@ public class WebShellTests
     [Fact]
     public async Task LockGoesThroughUnlockUnavailableToThePasswordSignIn()
     {
+        Phone.Main(() => Preferences.Default.Remove("ixvovik.attached-node"));
         var main = await Phone.OpenMain();
+        await main.Go("ixvovik://lock", Entry);
         await main.Go(Mobile, Mobile);
         Phone.Main(() => Phone.Android.CallActivityOnPause(main));
         await Phone.Until(() => main.Screen().Contains("IxvoVik is locked"));
