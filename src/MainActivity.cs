@@ -73,10 +73,10 @@ public sealed class PhoneLocationService:Service,ILocationListener
   public override global::Android.OS.IBinder? OnBind(global::Android.Content.Intent? intent)=>null;
   public override StartCommandResult OnStartCommand(global::Android.Content.Intent? intent,StartCommandFlags flags,int startId)
   {
-    var manager=(NotificationManager)GetSystemService(NotificationService)!;
-    manager.CreateNotificationChannel(new NotificationChannel("family-location","Family location sharing",NotificationImportance.Low));
+    var notifications=(NotificationManager)GetSystemService(NotificationService)!;
+    notifications.CreateNotificationChannel(new NotificationChannel("family-location","Family location sharing",NotificationImportance.Low));
     var open=PendingIntent.GetActivity(this,0,new global::Android.Content.Intent(this,typeof(MainActivity)),PendingIntentFlags.Immutable|PendingIntentFlags.UpdateCurrent);
-    var notification=new NotificationCompat.Builder(this,"family-location").SetContentTitle("IxvoVik location sharing").SetContentText("Sharing your location with your family. Open IxvoVik to turn it off.").SetSmallIcon(17301575).SetContentIntent(open).SetOngoing(true).Build();
+    var notification=new NotificationCompat.Builder(this,"family-location").SetContentTitle("IxvoVik location sharing").SetContentText("Sharing your location with your family. Open IxvoVik to turn it off.").SetSmallIcon(Android.Resource.Drawable.IcMenuMyLocation).SetContentIntent(open).SetOngoing(true).Build();
     // StartForeground runs on every start command before the early return, so each start request
     // is answered by a foreground notification.
     StartForeground(6421,notification);

@@ -146,6 +146,14 @@ namespace Android
             public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
         }
     }
+
+    public static class Resource
+    {
+        public static class Drawable
+        {
+            public const int IcMenuMyLocation = 17301575;
+        }
+    }
 }
 
 namespace Android.App
