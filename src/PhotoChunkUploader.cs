@@ -4,7 +4,7 @@ internal sealed class PhotoChunkUploader(HttpClient http,string csrf,Func<string
  private async Task<JsonObject> Request(string handler,object? body,CancellationToken token){using HttpRequestMessage request=new(body is null?HttpMethod.Get:HttpMethod.Post,"/Folders/View?handler="+handler);request.Headers.TryAddWithoutValidation("RequestVerificationToken",csrf);
  if(body is not null)request.Content=JsonContent.Create(body);using HttpResponseMessage response=await http.SendAsync(request,token);
  if(!response.IsSuccessStatusCode)throw new InvalidOperationException($"Import paused: node returned {(int)response.StatusCode}. Sign in again if needed, then retry.");
- Stream stream=await response.Content.ReadAsStreamAsync(token);return(await JsonNode.ParseAsync(stream,cancellationToken:token) as JsonObject)??throw new InvalidOperationException("The node did not return an upload receipt.");}
+ return(await JsonNode.ParseAsync(await response.Content.ReadAsStreamAsync(token),cancellationToken:token) as JsonObject)??throw new InvalidOperationException("The node did not return an upload receipt.");}
  internal async Task Upload(string file,string name,string folder,string storage,Action<string> report,CancellationToken token)
  {
   await using FileStream stream=File.OpenRead(file);var hash=Convert.ToHexStringLower(await SHA256.HashDataAsync(stream,token));
@@ -27,8 +27,8 @@ internal sealed class PhotoChunkUploader(HttpClient http,string csrf,Func<string
    // the offset.
    var digest=Convert.ToHexStringLower(SHA256.HashData(buffer.AsSpan(0,count)));using HttpRequestMessage request=new(HttpMethod.Post,$"/Folders/View?handler=UploadChunk&sessionId={Uri.EscapeDataString(id)}&offset={offset}&sha256={digest}");
    request.Headers.TryAddWithoutValidation("RequestVerificationToken",csrf);request.Content=new ByteArrayContent(buffer,0,count);request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/octet-stream");
-   using HttpResponseMessage response=await http.SendAsync(request,token);response.EnsureSuccessStatusCode();Stream stream2=await response.Content.ReadAsStreamAsync(token);
-   session=(await JsonNode.ParseAsync(stream2,cancellationToken:token))!.AsObject();
+   using HttpResponseMessage response=await http.SendAsync(request,token);response.EnsureSuccessStatusCode();
+   session=(await JsonNode.ParseAsync(await response.Content.ReadAsStreamAsync(token),cancellationToken:token))!.AsObject();
    // An offset that does not advance would loop forever, so it is treated as an error. Progress
    // example: offset 8 MiB plus a 4 MiB chunk of a 16 MiB file reports 75%. Math.Max guards an
    // empty file.
