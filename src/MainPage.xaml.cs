@@ -185,7 +185,7 @@ public sealed partial class MainPage : ContentPage
             try { await EvaluateDocumentScriptAsync($"window.dispatchEvent(new CustomEvent('ixvovik-tv-results',{{detail:{json}}}));"); }
             catch { }
         }
-        finally { cancellation?.Dispose(); }
+        finally { cancellation.Dispose(); }
     }
     public MainPage()
     {
@@ -465,7 +465,7 @@ public sealed partial class MainPage : ContentPage
                 if (NavigationPolicy.RememberAfterNavigation(e.Url) is not null)
                 {
                     var platform = DeviceInfo.Current.Platform == DevicePlatform.iOS ? "ios" : "android";
-                    var result = await EvaluateDocumentScriptAsync($"(() => {{window.IxvoVikPhonePlatform='{platform}';window.IxvoVikTablet={IsTablet.ToString().ToLowerInvariant()};window.dispatchEvent(new Event('ixvovik-phone-platform'));window.dispatchEvent(new Event('ixvovik-tablet'));const label=document.querySelector('[data-phone-id]');if(label){{label.textContent='{deviceId}';document.getElementById('phoneDetails').hidden=false;}}}})()");
+                    await EvaluateDocumentScriptAsync($"(() => {{window.IxvoVikPhonePlatform='{platform}';window.IxvoVikTablet={IsTablet.ToString().ToLowerInvariant()};window.dispatchEvent(new Event('ixvovik-phone-platform'));window.dispatchEvent(new Event('ixvovik-tablet'));const label=document.querySelector('[data-phone-id]');if(label){{label.textContent='{deviceId}';document.getElementById('phoneDetails').hidden=false;}}}})()");
                 }
                 if (NavigationPolicy.IsAllowed(e.Url) && NavigationPolicy.NodeOrigin(e.Url) is null && !triedRemembered && rememberedFallback is not null)
                 {
